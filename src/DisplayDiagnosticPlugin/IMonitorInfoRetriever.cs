@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using DiagWrapperCallbackData;
-using VideoPortDiagnosticWrapper;
-using Torritix.TechHub.Diagnostics.Common;
 using Torritix.TechHub.Common;
-using Helper;
 
 
 
