@@ -1,6 +1,5 @@
 // Stand-ins for the native diagnostics wrappers (display and video port) and their helper base: they answer
 // from the stand-in machine's DiagWrappers and VideoPorts tables instead of the native libraries.
-using DiagWrapperCallbackData;
 using Torritix.Client.Framework.Common;
 using Torritix.Common.DiagWrapper.Helper;
 
