@@ -76,7 +76,7 @@ namespace Torritix.TechHub.Plugins.Tests
         }
 
         [Fact]
-        public async Task RunDiagnostic_UiEngineFailure_GivesAnErrorResult()
+        public async Task RunDiagnostic_UiEngineFailureOrCancelledWait_GivesAnErrorResult()
         {
             var brokenInput = new StringReader("Passed\n");
             brokenInput.Dispose();
@@ -85,9 +85,18 @@ namespace Torritix.TechHub.Plugins.Tests
             var results = await RunAsync(new List<string> { Panel }, brokenInput, new StringWriter(), new ProgressLog());
 
             Assert.Equal(("Error", false), (results[0].Item.OverallResult.ResultString, results[0].Item.OverallResult.Result));
+
+            // The test status stays empty until the caller cancels the run.
+            using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+            var run = RunAsync(new List<string> { Panel }, new StringReader(new string('\n', 60)), new StringWriter(), new ProgressLog(), cancellation.Token);
+
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(20))));
+            results = await run;
+            Assert.Equal(("Error", false), (results[0].Item.OverallResult.ResultString, results[0].Item.OverallResult.Result));
         }
 
-        private async Task<List<DiagnosticsDatatypeItem<DisplayDiagnosticResult>>> RunAsync(List<string> itemIds, TextReader verdicts, TextWriter uiOutput, ProgressLog progress)
+        private async Task<List<DiagnosticsDatatypeItem<DisplayDiagnosticResult>>> RunAsync(List<string> itemIds, TextReader verdicts, TextWriter uiOutput, ProgressLog progress,
+            CancellationToken cancellationToken = default)
         {
             var arguments = new DisplayDiagnosticArguments
             {
@@ -97,7 +106,7 @@ namespace Torritix.TechHub.Plugins.Tests
                 },
                 UiEngineInterfaceProxy = new StandInUiEngine(verdicts, uiOutput),
             };
-            return (List<DiagnosticsDatatypeItem<DisplayDiagnosticResult>>)await _plugin.RunDiagnosticAsync(itemIds, arguments, progress, CancellationToken.None);
+            return (List<DiagnosticsDatatypeItem<DisplayDiagnosticResult>>)await _plugin.RunDiagnosticAsync(itemIds, arguments, progress, cancellationToken);
         }
 
         private class ProgressLog : IProgress<ProgressUpdate>

@@ -43,6 +43,7 @@ namespace Torritix.TechHub.Plugins
         internal const string ErrorMessage = "Failure during the display diagnostic";
         internal const string CollectErrorMessage = "Failure executing the display Telemetry Data Collection.";
         internal const string IdmName = "DisplayIDM";
+        private static readonly TimeSpan UiTestTimeout = TimeSpan.FromMinutes(30);
 
         private IDiagWrapperHelper _displayWrapper;
 
@@ -204,9 +205,11 @@ namespace Torritix.TechHub.Plugins
                                 await _uiEngineInterfaceProxy.InvokeUI(IdmName, 0,
                                     diagnosticItemId, subtestParams, cancellationToken);
 
+                                using var uiTestTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                                uiTestTimeout.CancelAfter(UiTestTimeout);
                                 while (testStatus == string.Empty)
                                 {
-                                    await Task.Delay(TimeSpan.FromSeconds(1));
+                                    await Task.Delay(TimeSpan.FromSeconds(1), uiTestTimeout.Token);
                                     testStatus = await _uiEngineInterfaceProxy.GetTestStatus();
                                 }
 
