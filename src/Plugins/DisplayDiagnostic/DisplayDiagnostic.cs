@@ -305,16 +305,16 @@ namespace Torritix.TechHub.Plugins
 
     internal class DisplayDiagWrapperHelper : BaseDiagWrapperHelper<DisplayDiagWrapper>
     {
-        private readonly VideoPortDiagWrapper _videowrapper;
+        private readonly VideoPortDiagWrapper _videoPortWrapper;
 
         public DisplayDiagWrapperHelper()
         {
-            _videowrapper = new VideoPortDiagWrapper();
+            _videoPortWrapper = new VideoPortDiagWrapper();
         }
 
-        public string GetPortInformationForTelemetry(string DeviceID)
+        public string GetPortInformationForTelemetry(string hardwareId)
         {
-            return _videowrapper.GetPortInformationForTelemetry(DeviceID);
+            return _videoPortWrapper.GetPortInformationForTelemetry(hardwareId);
         }
 
     }

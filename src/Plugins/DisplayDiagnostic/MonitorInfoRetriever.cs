@@ -87,7 +87,7 @@ namespace Torritix.TechHub.Plugins
             return edidValue as byte[];
         }
 
-        private static string GetHarwareIdByIndex(int index)
+        private static string GetHardwareIdByIndex(int index)
         {
             string deviceInstanceKeyName;
             using (var registryKey = RegistryHelper.OpenRegistryKeyFromFullName(MonitorEnumRegistryPath))
@@ -160,9 +160,9 @@ namespace Torritix.TechHub.Plugins
                     .Debug($"No screen resolution data found for the monitor with index {index}");
             }
 
-            using var deviceKeyName = RegistryHelper.OpenRegistryKeyFromFullName($"{Registry.LocalMachine}\\{deviceInstanceKeyName}");
-            var harwareId = (string[])deviceKeyName.GetValue("HardwareID");
-            monitorInfo.HardwareId = harwareId.FirstOrDefault();
+            using var deviceInstanceKey = RegistryHelper.OpenRegistryKeyFromFullName($"{Registry.LocalMachine}\\{deviceInstanceKeyName}");
+            var hardwareIds = (string[])deviceInstanceKey.GetValue("HardwareID");
+            monitorInfo.HardwareId = hardwareIds.FirstOrDefault();
         }
 
         private MonitorInfoEx CreateMonitorInfoExByIndex(int index)
@@ -187,12 +187,12 @@ namespace Torritix.TechHub.Plugins
                     refreshRate = controllerConfig.GetValueOrDefault("RefreshRate", (string)null);
                 }
 
-                var harwareId = GetHarwareIdByIndex(index);
-                var portIdentificationData = _displayHelper.GetPortInformationForTelemetry(harwareId);
+                var hardwareId = GetHardwareIdByIndex(index);
+                var portIdentificationData = _displayHelper.GetPortInformationForTelemetry(hardwareId);
 
                 var tmpMonitorInfo = new DisplayDeviceInfo
                 {
-                    Name = string.IsNullOrEmpty(harwareId) ? $"Monitor{index}" : harwareId,
+                    Name = string.IsNullOrEmpty(hardwareId) ? $"Monitor{index}" : hardwareId,
                     Description = @"Monitor",
                     IsTorritixMonitor = edidParser.TorritixMonitor,
                     ModelName = edidParser.ModelName,
