@@ -54,7 +54,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception e)
             {
-                _log.Error("Failure executing the display Telemetry Data Collection.")
+                _log.Error(DisplayDiagnostic.CollectErrorMessage)
                     .Debug(e, nameof(CollectData));
 
                 return [];
@@ -65,12 +65,12 @@ namespace Torritix.TechHub.Plugins
         {
             using var registryKey = RegistryHelper.OpenRegistryKeyFromFullName(MonitorEnumRegistryPath);
             var deviceInstance = RegistryHelper.GetRegKeyString(registryKey, $"{index}");
-            var deviceParametersKeyName = @"HKLM\SYSTEM\CurrentControlSet\Enum\" + deviceInstance +
+            var deviceParametersKeyName = $@"HKLM\{ControlSetEnumRegistryPath}\{deviceInstance}" +
                                           @"\Device Parameters";
             using var deviceParametersReg = RegistryHelper.OpenRegistryKeyFromFullName(deviceParametersKeyName);
             if (deviceParametersReg == null)
             {
-                _log.Error("Failure executing the display Telemetry Data Collection.")
+                _log.Error(DisplayDiagnostic.CollectErrorMessage)
                     .Debug("GetEDIDByIndex: Registry " + deviceParametersKeyName + " cannot be opened.");
                 return null;
             }
@@ -78,7 +78,7 @@ namespace Torritix.TechHub.Plugins
             var edidValue = deviceParametersReg.GetValue("EDID");
             if (edidValue == null)
             {
-                _log.Error("Failure executing the display Telemetry Data Collection.")
+                _log.Error(DisplayDiagnostic.CollectErrorMessage)
                     .Debug("GetEDIDByIndex: Registry value EDID does not exist under " +
                            deviceParametersKeyName + ".");
                 return null;
@@ -93,7 +93,7 @@ namespace Torritix.TechHub.Plugins
             using (var registryKey = RegistryHelper.OpenRegistryKeyFromFullName(MonitorEnumRegistryPath))
             {
                 var deviceInstance = RegistryHelper.GetRegKeyString(registryKey, $"{index}");
-                deviceInstanceKeyName = @"HKLM\SYSTEM\CurrentControlSet\Enum\" + deviceInstance;
+                deviceInstanceKeyName = $@"HKLM\{ControlSetEnumRegistryPath}\{deviceInstance}";
             }
 
             using var deviceInstanceReg = RegistryHelper.OpenRegistryKeyFromFullName(deviceInstanceKeyName);
@@ -124,14 +124,14 @@ namespace Torritix.TechHub.Plugins
             // HKLM\System\CurrentControlSet\Enum\Display\Torritix2419\6&11d9729a&0&UID16789760
             using var registryKey = RegistryHelper.OpenRegistryKeyFromFullName(MonitorEnumRegistryPath);
             var deviceInstance = RegistryHelper.GetRegKeyString(registryKey, $"{index}");
-            var deviceInstanceKeyName = @"SYSTEM\CurrentControlSet\Enum\" + deviceInstance;
+            var deviceInstanceKeyName = $@"{ControlSetEnumRegistryPath}\{deviceInstance}";
 
             var driver = RegistryHelper.GetRegKeyString(deviceInstanceKeyName, "Driver");
 
             var driverPath = WmiQueryHelper.QuerySystemDriverProperty(RegistryHelper.GetRegKeyString(deviceInstanceKeyName, "Service"));
 
             // HKLM\System\CurrentControlSet\Control\Class\{4d36e96e-e325-11ce-bfc1-08002be10318}\0000
-            var driverKeyName = @"System\CurrentControlSet\Control\Class\" + driver;
+            var driverKeyName = $@"{ControlClassEnumRegistryPath}\{driver}";
             var driverVersion = RegistryHelper.GetRegKeyString(driverKeyName, "DriverVersion");
             var driverDate = RegistryHelper.GetRegKeyString(driverKeyName, "DriverDate");
             var driverProvider = RegistryHelper.GetRegKeyString(driverKeyName, "ProviderName");
@@ -156,7 +156,7 @@ namespace Torritix.TechHub.Plugins
             }
             else
             {
-                _log.Error("Failure executing the display Telemetry Data Collection.")
+                _log.Error(DisplayDiagnostic.CollectErrorMessage)
                     .Debug($"No screen resolution data found for the monitor with index {index}");
             }
 
@@ -267,7 +267,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error("Failure executing the display Telemetry Data Collection.")
+                _log.Error(DisplayDiagnostic.CollectErrorMessage)
                     .Debug(ex, $"{nameof(CreateMonitorInfoExByIndex)}: An exception occurred while creating MonitorInfoEx");
                 return null;
             }
@@ -351,7 +351,7 @@ namespace Torritix.TechHub.Plugins
                 var monitorInfo = CreateMonitorInfoExByIndex(index);
                 if (monitorInfo == null)
                 {
-                    _log.Error("Failure executing the display Telemetry Data Collection.")
+                    _log.Error(DisplayDiagnostic.CollectErrorMessage)
                         .Debug($"{nameof(GetAllMonitors)}: Fail to get monitor{index} info, skip to next.");
 
                     continue;
@@ -393,7 +393,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error("Failure executing the display Telemetry Data Collection.")
+                _log.Error(DisplayDiagnostic.CollectErrorMessage)
                     .Debug(ex, $"{nameof(displayDeviceKey)}: An exception occurred while fetching screen resolution");
             }
 
@@ -472,7 +472,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error("Failure executing the display Telemetry Data Collection.")
+                _log.Error(DisplayDiagnostic.CollectErrorMessage)
                     .Debug(ex, "FillMonitorId: An exception occurred while filling monitorId at monitor " + deviceKey);
             }
 
