@@ -149,7 +149,7 @@ namespace Torritix.TechHub.Plugins
             var screenResolution = GetScreenResolution(driver);
             if (screenResolution != null)
             {
-                monitorInfo.HorizontalResolution = screenResolution?.HorizontalResolution;
+                monitorInfo.HorizontalResolution = screenResolution.HorizontalResolution;
                 monitorInfo.VerticalResolution = screenResolution.VerticalResolution;
                 monitorInfo.BitsPerPixel = screenResolution.BitsPerPel;
                 monitorInfo.DisplayFrequencyInHz = screenResolution.DisplayFrequency;
@@ -190,7 +190,7 @@ namespace Torritix.TechHub.Plugins
                 var hardwareId = GetHardwareIdByIndex(index);
                 var portIdentificationData = _displayHelper.GetPortInformationForTelemetry(hardwareId);
 
-                var tmpMonitorInfo = new DisplayDeviceInfo
+                var telemetryInfo = new DisplayDeviceInfo
                 {
                     Name = string.IsNullOrEmpty(hardwareId) ? $"Monitor{index}" : hardwareId,
                     Description = @"Monitor",
@@ -212,23 +212,22 @@ namespace Torritix.TechHub.Plugins
 
                 var signalTypeCode = Convert.ToInt32(edidParser.IsDigital) + 1;
 
-                tmpMonitorInfo.SignalType = Enum.Parse<SignalType>(signalTypeCode.ToString());
+                telemetryInfo.SignalType = Enum.Parse<SignalType>(signalTypeCode.ToString());
 
                 var displayFrequencyTypeCode = Convert.ToInt32(edidParser.IsDisplayContinousFrequency) + 1;
-                tmpMonitorInfo.DisplayFrequencyType = Enum.Parse<DisplayFrequencyType>(displayFrequencyTypeCode.ToString());
+                telemetryInfo.DisplayFrequencyType = Enum.Parse<DisplayFrequencyType>(displayFrequencyTypeCode.ToString());
 
-                tmpMonitorInfo.IsPreferredTimingModeIncludesNativeInformation =
+                telemetryInfo.IsPreferredTimingModeIncludesNativeInformation =
                     edidParser.IsPreferredTimingModeIncludesNativeInformation;
 
-                tmpMonitorInfo.IsStandardSRgbColorSpace = edidParser.IsStandardSRgbColorSpace;
-                tmpMonitorInfo.IsActiveOffSupported = edidParser.IsActiveOffSupported;
-                tmpMonitorInfo.IsSuspendModeSupported = edidParser.IsSuspendModeSupported;
-                tmpMonitorInfo.IsStandbyModeSupported = edidParser.IsStandbyModeSupported;
-                tmpMonitorInfo.EdidVersion = edidParser.EdidVersion.ToString();
-                tmpMonitorInfo.GammaValue = edidParser.GammaValue;
-                tmpMonitorInfo.VideoPort = string.IsNullOrEmpty(portIdentificationData) ? string.Empty : portIdentificationData;
+                telemetryInfo.IsStandardSRgbColorSpace = edidParser.IsStandardSRgbColorSpace;
+                telemetryInfo.IsActiveOffSupported = edidParser.IsActiveOffSupported;
+                telemetryInfo.IsSuspendModeSupported = edidParser.IsSuspendModeSupported;
+                telemetryInfo.IsStandbyModeSupported = edidParser.IsStandbyModeSupported;
+                telemetryInfo.EdidVersion = edidParser.EdidVersion.ToString();
+                telemetryInfo.GammaValue = edidParser.GammaValue;
+                telemetryInfo.VideoPort = string.IsNullOrEmpty(portIdentificationData) ? string.Empty : portIdentificationData;
 
-                var telemetryInfo = tmpMonitorInfo;
                 telemetryInfo.Capability.Add("Monitor");
                 if (edidParser.DviStandardSupportCode.HasValue)
                 {
@@ -344,7 +343,7 @@ namespace Torritix.TechHub.Plugins
             var monitorCount = RegistryHelper.GetRegKeyInt(@"System\CurrentControlSet\Services\monitor\Enum", "Count", 0);
             _log.Debug($"{nameof(GetAllMonitors)}: The number of active monitor is {monitorCount}.");
             _validItemIds = _displayHelper.GetValidItemIds();
-            _validItemIds = _validItemIds.Select(x => x.Replace("Monitor", "", StringComparison.OrdinalIgnoreCase).Replace(@"\", "_") ?? "").ToList();
+            _validItemIds = _validItemIds.Select(x => x.Replace("Monitor", "", StringComparison.OrdinalIgnoreCase).Replace(@"\", "_")).ToList();
             var result = new List<MonitorInfoEx>(monitorCount);
             foreach (var index in Enumerable.Range(0, monitorCount))
             {
@@ -366,8 +365,7 @@ namespace Torritix.TechHub.Plugins
         private static int ReadIntegerValueFromRegistry(string path, string name)
         {
             using var registryKey = RegistryHelper.OpenRegistryKeyFromFullName(path);
-            var result = RegistryHelper.GetRegKeyInt(registryKey, name, 0);
-            return result;
+            return RegistryHelper.GetRegKeyInt(registryKey, name, 0);
         }
 
         private ScreenResolution GetScreenResolution(string displayDeviceKey)
@@ -376,13 +374,13 @@ namespace Torritix.TechHub.Plugins
             d.SizeOfStruct = Marshal.SizeOf(d);
             try
             {
-                for (uint id = 0; User32.EnumDisplayDevices(null, id, ref d, (uint)0); id++)
+                for (uint id = 0; User32.EnumDisplayDevices(null, id, ref d, 0); id++)
                 {
                     var deviceName = d.DeviceName;
                     d.SizeOfStruct = Marshal.SizeOf(d);
 
                     // Retrieve specific monitor's info by deviceName.
-                    User32.EnumDisplayDevices(d.DeviceName, (uint)0, ref d, 0);
+                    User32.EnumDisplayDevices(d.DeviceName, 0, ref d, 0);
                     if (d.DeviceKey.Contains(displayDeviceKey, StringComparison.OrdinalIgnoreCase))
                     {
                         return GetCurrentResolutionSettings(deviceName);
